@@ -113,7 +113,7 @@ namespace TELDAFEN.FlickrManager
             }
             catch (Exception ex)
             {
-                m_logger.Write("GetToken FAILED:" + ex.Message, Logger.LogLevel.Error);
+                m_logger.Write("GetToken FAILED:" + ex.Message, Logger.LogLevel.ERROR);
                 return false;
             }
         }

@@ -112,7 +112,7 @@ namespace TELDAFEN.FlickrManager
                 }
                 catch (Exception ex)
                 {
-                    m_logger.Write("ProcessFinish subscriber threw: " + ex.Message, Logger.LogLevel.Error);
+                    m_logger.Write("ProcessFinish subscriber threw: " + ex.Message, Logger.LogLevel.ERROR);
                 }
             }
         }
@@ -133,7 +133,7 @@ namespace TELDAFEN.FlickrManager
                 }
                 catch (Exception ex)
                 {
-                    m_logger.Write("PhotoProcess subscriber threw: " + ex.Message, Logger.LogLevel.Error);
+                    m_logger.Write("PhotoProcess subscriber threw: " + ex.Message, Logger.LogLevel.ERROR);
                 }
             }
         }
@@ -145,7 +145,7 @@ namespace TELDAFEN.FlickrManager
                 // The page number locates the failure, e.g. "Error in GetCollectionPage. Current
                 // page:3 Exception:...".
                 string error = string.Format("Error in {0}. Current page:{1} Exception:{2}", msg, m_page, ex.Message);
-                m_logger.Write(error, Logger.LogLevel.Error);
+                m_logger.Write(error, Logger.LogLevel.ERROR);
 
                 if (Error != null)
                 {
@@ -154,7 +154,7 @@ namespace TELDAFEN.FlickrManager
             }
             catch (Exception ex2)
             {
-                m_logger.Write("HandleError failed: " + ex2.Message, Logger.LogLevel.Error);
+                m_logger.Write("HandleError failed: " + ex2.Message, Logger.LogLevel.ERROR);
             }
         }
 
@@ -164,7 +164,7 @@ namespace TELDAFEN.FlickrManager
             // next Start, so every later check also sees the cancel.
             if (m_cancelEvent.WaitOne(0))
             {
-                m_logger.Write("Photo processing was cancelled", Logger.LogLevel.Info);
+                m_logger.Write("Photo processing was cancelled", Logger.LogLevel.INFO);
                 return true;
             }
             return false;

@@ -29,7 +29,7 @@ namespace TELDAFEN.FlickrViews
 
         static public Logger.LogLevel LogLevel
         {
-            get { return GetAppSetting(CONFIG_LOG_LEVEL, Logger.LogLevel.LogNormal); }
+            get { return GetAppSetting(CONFIG_LOG_LEVEL, Logger.LogLevel.WARNING); }
         }
 
         static public AppSettingsSection Groups

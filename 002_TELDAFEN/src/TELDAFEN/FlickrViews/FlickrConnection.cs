@@ -87,7 +87,7 @@ namespace TELDAFEN.FlickrViews
 
         private void HandleException(string msg, Exception  ex, string methodName)
         {
-            m_logger.Write(msg + " Method: " + methodName + " Exception: " + ex.Message, Logger.LogLevel.LogSerious);
+            m_logger.Write(msg + " Method: " + methodName + " Exception: " + ex.Message, Logger.LogLevel.ERROR);
             MessageBox.Show(msg);
         }
 

@@ -30,7 +30,7 @@ namespace TELDAFEN.FlickrViews.Controls
         {            
             if(listView.Items.Contains(item))
             {
-                Log.Write("Item already in the list " + item.ToString());
+                Log.Write("Item already in the list " + item.ToString(), Logger.LogLevel.INFO);
                 return;
             }
             int count = listView.Items.Add(item);
@@ -81,7 +81,7 @@ namespace TELDAFEN.FlickrViews.Controls
             }
             catch (Exception ex)
             {
-                Log.Write("ContextMenu_ContextMenuOpening FAILED:" + ex.Message, Logger.LogLevel.LogSerious);
+                Log.Write("ContextMenu_ContextMenuOpening FAILED:" + ex.Message, Logger.LogLevel.ERROR);
             }
         }
 
@@ -101,7 +101,7 @@ namespace TELDAFEN.FlickrViews.Controls
             }
             catch (Exception ex)
             {
-                Log.Write("HandleKeyUp FAILED:" + ex.Message, Logger.LogLevel.LogSerious);
+                Log.Write("HandleKeyUp FAILED:" + ex.Message, Logger.LogLevel.ERROR);
             }
         }
 
@@ -118,7 +118,7 @@ namespace TELDAFEN.FlickrViews.Controls
             }
             catch (Exception ex)
             {
-                Log.Write("OpenPhoto FAILED:" + ex.Message, Logger.LogLevel.LogSerious);
+                Log.Write("OpenPhoto FAILED:" + ex.Message, Logger.LogLevel.ERROR);
             }
         }
 
