@@ -80,7 +80,7 @@ namespace TELDAFEN.FlickrViews
                 prevGroupThreshold = groupThreshold;
             }
 
-            if ( currentViews > prevGroupThreshold && m_viewsGroupList.ContainsKey(prevGroupThreshold))
+            if ( currentViews >= prevGroupThreshold && m_viewsGroupList.ContainsKey(prevGroupThreshold))
             {
                 return m_viewsGroupList[prevGroupThreshold];
             }
