@@ -74,6 +74,9 @@ namespace FlickrViews.Tests
         {
             using (StartServer(Account(1)))
             {
+                Assert.False(new FlickrWrapper(m_logger, true).Init("never-given", out string noUrl));
+                Assert.Equal("", noUrl);
+
                 var wrapper = new FlickrWrapper(m_logger, true);
                 bool finished = false;
                 wrapper.AuthorizationFinished += t => finished = true;

@@ -62,16 +62,13 @@ namespace FlickrServer
                 }
                 string answer;
                 string type = "text/xml";
-                lock (m_frobs)
+                if (context.Request.Url.AbsolutePath.StartsWith("/services/auth"))
                 {
-                    if (context.Request.Url.AbsolutePath.StartsWith("/services/auth"))
-                    {
-                        answer = Grant(context.Request.QueryString["frob"]);
-                        type = "text/html";
-                    }
-                    else
-                        answer = Answer(context.Request.QueryString).ToString();
+                    answer = Grant(context.Request.QueryString["frob"]);
+                    type = "text/html";
                 }
+                else
+                    answer = Answer(context.Request.QueryString).ToString();
                 byte[] body = Encoding.UTF8.GetBytes(answer);
                 context.Response.ContentType = type + "; charset=utf-8";
                 context.Response.OutputStream.Write(body, 0, body.Length);

@@ -176,11 +176,19 @@ namespace SqlServer
             }
             r.ReadUInt16(); // option flags
             var values = new List<SqliteParameter>();
-            while (r.BaseStream.Position < r.BaseStream.Length)
+            try
             {
-                string name = Encoding.Unicode.GetString(r.ReadBytes(2 * r.ReadByte()));
-                r.ReadByte(); // status flags
-                values.Add(new SqliteParameter(name, ReadValue(r) ?? DBNull.Value));
+                while (r.BaseStream.Position < r.BaseStream.Length)
+                {
+                    string name = Encoding.Unicode.GetString(r.ReadBytes(2 * r.ReadByte()));
+                    r.ReadByte(); // status flags
+                    values.Add(new SqliteParameter(name, ReadValue(r) ?? DBNull.Value));
+                }
+            }
+            catch (NotSupportedException ex)
+            {
+                Error(w, 50000, ex.Message);
+                return;
             }
             // sp_executesql: the statement, the parameters' declarations, then the parameters.
             Execute(db, (string)values[0].Value, values.Skip(2).ToList(), w);
@@ -231,7 +239,7 @@ namespace SqlServer
                     Done(w, (ushort)(affected < 0 ? 0 : DONE_COUNT), Math.Max(affected, 0));
                 }
             }
-            catch (Exception ex) when (ex is SqliteException || ex is NotSupportedException)
+            catch (SqliteException ex)
             {
                 Error(w, 50000, ex.Message);
             }
