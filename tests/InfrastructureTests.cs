@@ -52,6 +52,16 @@ namespace FlickrViews.Tests
             Thread.Sleep(300);
             Assert.True(atDispose >= 3);
             Assert.Equal(atDispose, count);
+
+            // Disposed while the handler runs: the callback ends without touching the released timer.
+            var entered = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            var busy = new Scheduler(new Logger(Path.Combine(TempDir(), "busy")), TimeSpan.FromMilliseconds(50));
+            busy.AwakeTime += (s, e) => { entered.Set(); release.Wait(); };
+            Assert.True(entered.Wait(5000));
+            busy.Dispose();
+            release.Set();
+            Thread.Sleep(300);
         }
 
         [Fact]

@@ -24,6 +24,11 @@ namespace TELDAFEN.Infrastructure
         private TimeSpan m_awakePeriod;
 
         /// <summary>
+        /// Guards the awake timer between Dispose and the awake callback
+        /// </summary>
+        private readonly object m_timerLock = new object();
+
+        /// <summary>
         /// Awake event to fire on awake time
         /// </summary>
         public event EventHandler AwakeTime;
@@ -45,8 +50,11 @@ namespace TELDAFEN.Infrastructure
         /// </summary>
         public void Dispose()
         {
-            m_awakeTimer.Dispose();
-            m_awakeTimer = null;
+            lock (m_timerLock)
+            {
+                m_awakeTimer.Dispose();
+                m_awakeTimer = null;
+            }
         }
 
         /// <summary>
@@ -72,8 +80,12 @@ namespace TELDAFEN.Infrastructure
                 }
                 finally
                 {
-                    // Recover from failure or compress schedule event
-                    m_awakeTimer.Change(m_awakePeriod, m_awakePeriod);
+                    // Recover from failure or compress schedule event, unless disposed meanwhile
+                    lock (m_timerLock)
+                    {
+                        if (m_awakeTimer != null)
+                            m_awakeTimer.Change(m_awakePeriod, m_awakePeriod);
+                    }
                 }
             }
         }
