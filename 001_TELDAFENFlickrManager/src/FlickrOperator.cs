@@ -38,7 +38,7 @@ namespace TELDAFEN.FlickrManager
 
         public PhotoInfo GetPhotoInfo(string photoID)
         {
-            return m_flickr.PhotosGetInfo(photoID, APIDetails.SHARED_SECRET);
+            return m_flickr.PhotosGetInfo(photoID);
         }
 
         public GroupData[] GetGroups(string photoID)

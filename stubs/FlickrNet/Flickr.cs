@@ -86,9 +86,9 @@ namespace FlickrNet
             return collection;
         }
 
-        public PhotoInfo PhotosGetInfo(string photoId, string secret)
+        public PhotoInfo PhotosGetInfo(string photoId)
         {
-            XElement photo = Call("flickr.photos.getInfo", "photo_id", photoId, "secret", secret).Element("photo");
+            XElement photo = Call("flickr.photos.getInfo", "photo_id", photoId).Element("photo");
             return new PhotoInfo { PhotoId = (string)photo.Attribute("id"), Title = (string)photo.Element("title") };
         }
 
