@@ -35,6 +35,7 @@ namespace TELDAFEN.FlickrManager
             // A run already in progress makes this a no-op; otherwise paging restarts at 1 and any
             // earlier cancel is cleared.
             if (m_isInProgress) return;
+            m_isInProgress = true;
             m_page = 1;
             m_cancelEvent.Reset();
             ThreadPool.QueueUserWorkItem(GetPhotosThread);

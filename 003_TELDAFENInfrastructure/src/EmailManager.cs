@@ -44,15 +44,17 @@ namespace TELDAFEN.Infrastructure
             m_logger.Write(String.Format("Send email. From:{0} to {1} subject {2} body {3}", from, to, subject, body), Logger.LogLevel.TRACE);
             try
             {                           
-                MailMessage message = new MailMessage();
-                message.From = new MailAddress(from);
-                message.To.Add(new MailAddress(to));
-                message.Subject = subject;
-                message.Body = body;
-                message.IsBodyHtml = true;                
-                message.Priority = MailPriority.Normal;
+                using (MailMessage message = new MailMessage())
+                {
+                    message.From = new MailAddress(from);
+                    message.To.Add(new MailAddress(to));
+                    message.Subject = subject;
+                    message.Body = body;
+                    message.IsBodyHtml = true;                
+                    message.Priority = MailPriority.Normal;
 
-                SendMessage(message);
+                    SendMessage(message);
+                }
             }
             catch (Exception ex)
             {
@@ -64,19 +66,21 @@ namespace TELDAFEN.Infrastructure
         {
             try
             {
-                SmtpClient smtpClient = new SmtpClient();
-                if (!String.IsNullOrEmpty(m_smtpAddress))
+                using (SmtpClient smtpClient = new SmtpClient())
                 {
-                    smtpClient.Host = m_smtpAddress;
-                }
-                if (!String.IsNullOrEmpty(m_userName))
-                {
-                    NetworkCredential cred = new NetworkCredential(m_userName, m_password);
-                    smtpClient.UseDefaultCredentials = false;
-                    smtpClient.Credentials = cred;
-                }
+                    if (!String.IsNullOrEmpty(m_smtpAddress))
+                    {
+                        smtpClient.Host = m_smtpAddress;
+                    }
+                    if (!String.IsNullOrEmpty(m_userName))
+                    {
+                        NetworkCredential cred = new NetworkCredential(m_userName, m_password);
+                        smtpClient.UseDefaultCredentials = false;
+                        smtpClient.Credentials = cred;
+                    }
 
-                smtpClient.Send(msg);
+                    smtpClient.Send(msg);
+                }
             }
             catch (Exception ex)
             {

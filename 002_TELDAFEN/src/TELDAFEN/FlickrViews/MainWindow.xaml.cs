@@ -53,8 +53,13 @@ namespace TELDAFEN.FlickrViews
 
         private void processor_ProcessFinish()
         {
-            ResetStatus();
-            ClosePhotoProcesor();
+            // Closes on the UI thread, where the cancel path also clears m_processor
+            this.Dispatcher.Invoke((Action)(() =>
+            {
+                ResetStatus();
+                if (m_processor != null)
+                    ClosePhotoProcesor();
+            }));
         }
 
         private void processor_PhotoProcess(PhotoItem dataItem, int current, int total)

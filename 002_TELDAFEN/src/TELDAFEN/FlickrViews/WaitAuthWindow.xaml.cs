@@ -11,6 +11,7 @@ namespace TELDAFEN.FlickrViews
     public partial class WaitAuthWindow : Window
     {
         private string m_url;
+        private Timer m_openUrlTimer;
 
         public WaitAuthWindow(string url)
         {
@@ -32,7 +33,7 @@ namespace TELDAFEN.FlickrViews
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            new Timer(_ => 
+            m_openUrlTimer = new Timer(_ => 
                 {
                     Process.Start(m_url);
                 },
