@@ -8,7 +8,7 @@ namespace TELDAFEN.FlickrViews
 
     class ConfigSettings
     {
-        static public bool IsChacheDisabled
+        static public bool IsCacheDisabled
         {
             get { return GetAppSetting(CONFIG_CACHE_DISABLED, true); }
         }

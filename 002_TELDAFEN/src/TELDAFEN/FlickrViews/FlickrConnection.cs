@@ -12,7 +12,7 @@ namespace TELDAFEN.FlickrViews
         public FlickrConnection(Logger logger, Window parentWindow)
         {
             m_logger = logger;
-            m_flickrWrapper = new FlickrWrapper(logger, ConfigSettings.IsChacheDisabled);
+            m_flickrWrapper = new FlickrWrapper(logger, ConfigSettings.IsCacheDisabled);
             m_parentWindow = parentWindow;
         }
 

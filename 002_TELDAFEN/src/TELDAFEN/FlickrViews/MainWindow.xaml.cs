@@ -58,7 +58,7 @@ namespace TELDAFEN.FlickrViews
             {
                 ResetStatus();
                 if (m_processor != null)
-                    ClosePhotoProcesor();
+                    ClosePhotoProcessor();
             }));
         }
 
@@ -90,7 +90,7 @@ namespace TELDAFEN.FlickrViews
             }
         }
 
-        private void ClosePhotoProcesor()
+        private void ClosePhotoProcessor()
         {
             m_processor.PhotoProcess -= new PhotoProcessor.PhotoProcessDelegate(processor_PhotoProcess);
             m_processor.ProcessFinish -= new PhotoProcessor.ProcessFinishDelegate(processor_ProcessFinish);
@@ -115,7 +115,7 @@ namespace TELDAFEN.FlickrViews
         {
             ResetStatus();
             m_processor.Cancel();
-            ClosePhotoProcesor();
+            ClosePhotoProcessor();
         }
 
         private void ResetStatus()
