@@ -28,12 +28,11 @@ namespace TELDAFEN.FlickrManager
 
         public PhotoCollection GetCollectionPage(int page, int perPage)
         {
-            PublicGroupInfoCollection groups=GetUserGroups();
+            GetUserGroups();
             // Only the Views and SquareUrl extras are requested, so other optional photo fields
             // stay unset.
-            PhotoCollection photos = m_flickr.PeopleGetPublicPhotos(
+            return m_flickr.PeopleGetPublicPhotos(
                 m_userID, page, perPage, SafetyLevel.Restricted, PhotoSearchExtras.Views | PhotoSearchExtras.SquareUrl);
-            return photos;
         }
 
         public PhotoInfo GetPhotoInfo(string photoID)

@@ -72,10 +72,10 @@ namespace TELDAFEN.FlickrViews
             try
             {
                 IsAuthorized = true;
-                m_parentWindow.Dispatcher.Invoke((Action)(() =>
+                m_parentWindow.Dispatcher.Invoke(() =>
                 {
                     m_wnd.Finished();
-                }));
+                });
                 m_wnd = null;
                 ConfigSettings.Token = token;
             }

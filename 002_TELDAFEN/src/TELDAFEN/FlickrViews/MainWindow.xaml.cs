@@ -54,12 +54,12 @@ namespace TELDAFEN.FlickrViews
         private void processor_ProcessFinish()
         {
             // Closes on the UI thread, where the cancel path also clears m_processor
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 ResetStatus();
                 if (m_processor != null)
                     ClosePhotoProcessor();
-            }));
+            });
         }
 
         private void processor_PhotoProcess(PhotoItem dataItem, int current, int total)
@@ -75,7 +75,7 @@ namespace TELDAFEN.FlickrViews
             }
             else
             {
-                this.Dispatcher.Invoke((Action)(() => { processor_PhotoProcess(dataItem, current, total); }));
+                this.Dispatcher.Invoke(() => { processor_PhotoProcess(dataItem, current, total); });
             }
         }
 
@@ -126,7 +126,7 @@ namespace TELDAFEN.FlickrViews
             }
             else
             {
-                this.Dispatcher.Invoke((Action)(() => { ctlStatus.Visibility = Visibility.Collapsed; }));
+                this.Dispatcher.Invoke(() => { ctlStatus.Visibility = Visibility.Collapsed; });
             }
         }
     }

@@ -33,7 +33,7 @@ namespace TELDAFEN.FlickrViews.Controls
                 Log.Write("Item already in the list " + item.ToString(), Logger.LogLevel.INFO);
                 return;
             }
-            int count = listView.Items.Add(item);
+            listView.Items.Add(item);
         }
 
         protected void HandleDoubleClick(object sender, MouseButtonEventArgs e)
